@@ -75,10 +75,12 @@ internal class InstallerUpdateHelper {
   static bool Identity(Dictionary<string, object> value) {
     // A pid on its own can be reused. The process only counts as the same one when its UTC start
     // time in "o" format and its executable path also match the recorded values. An unknown pid
-    // raises ArgumentException and counts as not running.
+    // raises ArgumentException, a process that exits during the reads InvalidOperationException,
+    // and one this helper may not open, such as a reused pid of an elevated process,
+    // Win32Exception; each counts as not running.
     try { using (var p = Process.GetProcessById(Convert.ToInt32(value["pid"])))
       return !p.HasExited && ((DateTime)p.StartTime).ToUniversalTime().ToString("o") == Text(value, "startedAt") && string.Equals(p.MainModule.FileName, Text(value, "path"), StringComparison.OrdinalIgnoreCase); }
-    catch (ArgumentException) { return false; }
+    catch (Exception e) when (e is ArgumentException || e is InvalidOperationException || e is System.ComponentModel.Win32Exception) { return false; }
   }
   static bool GameRunning() {
     foreach (var p in Process.GetProcesses()) using (p) { var name = p.ProcessName.ToLowerInvariant();
