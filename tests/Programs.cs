@@ -11,7 +11,7 @@ using Xunit;
 static class Programs
 {
     public static readonly string Root = FindRoot(AppContext.BaseDirectory);
-    public static readonly string Helper = Path.Combine(Root, "002_part", "bin", "Debug", "net48", "InstallerUpdateHelper.exe");
+    public static readonly string Helper = Path.Combine(Root, "InstallerUpdateHelper", "bin", "Debug", "net48", "InstallerUpdateHelper.exe");
 
     static string FindRoot(string folder) =>
         File.Exists(Path.Combine(folder, "stubs", "install-copy")) ? folder : FindRoot(Path.GetDirectoryName(folder)!);
