@@ -336,16 +336,16 @@ static class InstalledLauncher
             var runId = "exe-" + DateTime.Now.ToString("yyyyMMdd-HHmmss") + "-" + Guid.NewGuid().ToString("N").Substring(0, 6);
             var runDir = Path.Combine(dataRoot, "reports", runId);
             var verifyOutput = Path.Combine(dataRoot, "work", "installed-check.json");
-            var start2 = new ProcessStartInfo(electron);
-            start2.UseShellExecute = false;
-            start2.CreateNoWindow = true;
-            start2.WorkingDirectory = installRoot;
-            CleanEnvironment(start2);
-            if (requestedSource != null) start2.EnvironmentVariables["ARAM_HUNTER_SOURCE_EXE"] = requestedSource;
-            else start2.EnvironmentVariables.Remove("ARAM_HUNTER_SOURCE_EXE");
-            start2.Arguments = Quote(launcher) + (verify ? " --output=" + Quote(verifyOutput) : " --run-id=" + runId + " --auto-exit-seconds=" + autoExitSeconds);
-            if (skinEditor && !verify) start2.Arguments += " --skin-editor";
-            using (var child = Process.Start(start2))
+            var runtimeStart = new ProcessStartInfo(electron);
+            runtimeStart.UseShellExecute = false;
+            runtimeStart.CreateNoWindow = true;
+            runtimeStart.WorkingDirectory = installRoot;
+            CleanEnvironment(runtimeStart);
+            if (requestedSource != null) runtimeStart.EnvironmentVariables["ARAM_HUNTER_SOURCE_EXE"] = requestedSource;
+            else runtimeStart.EnvironmentVariables.Remove("ARAM_HUNTER_SOURCE_EXE");
+            runtimeStart.Arguments = Quote(launcher) + (verify ? " --output=" + Quote(verifyOutput) : " --run-id=" + runId + " --auto-exit-seconds=" + autoExitSeconds);
+            if (skinEditor && !verify) runtimeStart.Arguments += " --skin-editor";
+            using (var child = Process.Start(runtimeStart))
             {
                 if (verify)
                 {
