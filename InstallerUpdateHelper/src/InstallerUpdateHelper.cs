@@ -79,7 +79,7 @@ internal class InstallerUpdateHelper {
     // and one this helper may not open, such as a reused pid of an elevated process,
     // Win32Exception; each counts as not running.
     try { using (var p = Process.GetProcessById(Convert.ToInt32(value["pid"])))
-      return !p.HasExited && ((DateTime)p.StartTime).ToUniversalTime().ToString("o") == Text(value, "startedAt") && string.Equals(p.MainModule.FileName, Text(value, "path"), StringComparison.OrdinalIgnoreCase); }
+      return !p.HasExited && p.StartTime.ToUniversalTime().ToString("o") == Text(value, "startedAt") && string.Equals(p.MainModule.FileName, Text(value, "path"), StringComparison.OrdinalIgnoreCase); }
     catch (Exception e) when (e is ArgumentException || e is InvalidOperationException || e is System.ComponentModel.Win32Exception) { return false; }
   }
   static bool GameRunning() {
@@ -88,11 +88,11 @@ internal class InstallerUpdateHelper {
     return false;
   }
   static bool Contains(string file, byte[] needle) {
-    using (var file_stream = File.OpenRead(file)) {
+    using (var stream = File.OpenRead(file)) {
       var buffer = new byte[131072 + needle.Length]; int offset = 0;
       // Reads go after the carried-over tail, so a match split across two 128 KiB chunks is still
       // found; the buffer is sized to hold a full chunk plus that tail.
-      for (int read; (read = file_stream.Read(buffer, offset, 131072)) > 0;) {
+      for (int read; (read = stream.Read(buffer, offset, 131072)) > 0;) {
         int size = offset + read;
         for (int i = 0; i <= size - needle.Length; ++i) { int j = 0; while (j < needle.Length && buffer[i + j] == needle[j]) ++j; if (j == needle.Length) return true; }
         // Keeps the last needle.Length - 1 bytes, or all bytes when fewer were read, since a
@@ -366,10 +366,10 @@ internal class InstallerUpdateHelper {
       // entries.
       Write(stateFile, state);
     }
-    bool import = false; foreach (Dictionary<string, object> entry in (IEnumerable)state["entries"]) if (Text(entry, "action") == "delete-only") import = true;
+    bool deleteOnly = false; foreach (Dictionary<string, object> entry in (IEnumerable)state["entries"]) if (Text(entry, "action") == "delete-only") deleteOnly = true;
     state["pending"] = pending;
     state["message"] = pending ? "部分旧文件暂未清理，下次启动时可重新选择处理方式。"
-      : import ? "旧单文件版已删除；仅删除的旧版数据未导入，已有迁移备份已保留。" : "旧版战绩和设置已导入，旧程序已清理，迁移备份已保留。";
+      : deleteOnly ? "旧单文件版已删除；仅删除的旧版数据未导入，已有迁移备份已保留。" : "旧版战绩和设置已导入，旧程序已清理，迁移备份已保留。";
     Write(stateFile, state);
     // The exit code is 0 when all entries are done, 2 when some remain pending, and 1 for an
     // invalid state path.
